@@ -31,6 +31,7 @@ http {
 }
 EOF
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
+trap exit INT TERM
 fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$((port + 1000)) &
 nginx -c "$run/nginx.conf" &
 echo "Serving http://127.0.0.1:$port/Default.aspx"
