@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using MitaLin;
+using SharePointInstallerLibrary;
 using Xunit;
 
 public class InstallerTests
@@ -40,6 +41,17 @@ public class InstallerTests
         Assert.Equal("2", state["siteId"]);
         Assert.Equal("8080", state["portNo"]);
         Assert.Equal("admin", state["userName"]);
+    }
+
+    [Fact]
+    public void Web_config_entries_stay_single_when_written_again()
+    {
+        Site.Installer().Install(new Hashtable());
+
+        new InstallSharePointFeature().UpdateWebConfigAppSettings(Site.Url, "lixiData", @"CORP\admin", "DestExcelLib", "LixiData");
+
+        XElement config = XElement.Load(Path.Combine(Site.Root, "WebApps", "8080", "web.config"));
+        Assert.Single(config.Descendants("add").Where(a => (string)a.Attribute("key") == "DestExcelLib"));
     }
 
     [Fact]

@@ -505,9 +505,7 @@ namespace Microsoft.SharePoint.Workflow
     {
         internal readonly XElement Element;
 
-        SPWorkflowAssociation(XElement element) { Element = element; }
-
-        internal static SPWorkflowAssociation Of(XElement element) => element == null ? null : new SPWorkflowAssociation(element);
+        internal SPWorkflowAssociation(XElement element) { Element = element; }
 
         public static SPWorkflowAssociation CreateListAssociation(SPWorkflowTemplate template, string name, SPList taskList, SPList historyList)
         {
@@ -527,8 +525,11 @@ namespace Microsoft.SharePoint.Workflow
 
         public int Count => list.Elements("Association").Count();
 
-        public SPWorkflowAssociation GetAssociationByBaseID(Guid id) =>
-            SPWorkflowAssociation.Of(list.Elements("Association").FirstOrDefault(a => (Guid)a.Attribute("BaseId") == id));
+        public SPWorkflowAssociation GetAssociationByBaseID(Guid id)
+        {
+            XElement association = list.Elements("Association").FirstOrDefault(a => (Guid)a.Attribute("BaseId") == id);
+            return association == null ? null : new SPWorkflowAssociation(association);
+        }
 
         public void Add(SPWorkflowAssociation association)
         {
