@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
@@ -29,6 +32,23 @@ public class WebPartTests
         Assert.Equal(5, columns[2].Length);
         Assert.Equal(new[] { "Home Equity", "Credit Card Promo", "Credit Cards" }, columns[3].Select(a => a.InnerText));
         Assert.Equal(new[] { "Retirement Planning", "Mortgage" }, columns[4].Select(a => a.InnerText));
+        AssertNoWebLeftOpen(() =>
+        {
+            Brochures_Applications.Brochures_Applications again = new Brochures_Applications.Brochures_Applications();
+            Site.Request(again);
+            again.FindControl("none");
+        });
+    }
+
+    // The request runs on a thread of its own, so its part is garbage once the thread ends and a web it left open is reported.
+    static void AssertNoWebLeftOpen(ThreadStart request)
+    {
+        Thread thread = new Thread(request);
+        thread.Start();
+        thread.Join();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.False(File.Exists(Path.Combine(Site.Root, "LOGS", "SPRequest.log")));
     }
 
     static Page Click(string libraryName)
@@ -51,6 +71,7 @@ public class WebPartTests
 
         Assert.Equal(new[] { "/LixiExcelTemplate/LixiExcel.xlsx" }, Started);
         Assert.False(page.ClientScript.IsStartupScriptRegistered(typeof(Page), "scriptkey1"));
+        AssertNoWebLeftOpen(() => Click("LixiExcelTemplate"));
     }
 
     [Theory]

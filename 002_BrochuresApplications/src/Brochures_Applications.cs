@@ -28,12 +28,14 @@ namespace Brochures_Applications
             
              _LOSSiteCollection = SPContext.Current.Site;
              _LOSWeb = _LOSSiteCollection.OpenWeb();
-             // The list indexer throws if no list has this title, so both lists must exist on the
-             // opened web.
-             _docTypesList = _LOSWeb.Lists["Document Types"];
-             // The cast throws if this list is not a document library; each item needs a File for
-             // its link.
-             _brocAppLibrary = (SPDocumentLibrary)_LOSWeb.Lists["Brochures and applications"];
+             try
+             {
+                // The list indexer throws if no list has this title, so both lists must exist on the
+                // opened web.
+                _docTypesList = _LOSWeb.Lists["Document Types"];
+                // The cast throws if this list is not a document library; each item needs a File for
+                // its link.
+                _brocAppLibrary = (SPDocumentLibrary)_LOSWeb.Lists["Brochures and applications"];
                 _checkSaveList = new List<SPListItem>();
                 _loanLineLeaseList = new List<SPListItem>();
                 _merchantServiceList = new List<SPListItem>();
@@ -88,6 +90,13 @@ namespace Brochures_Applications
                 _categoryTable.Rows.Add(childRow);
 
                 this.Controls.Add(_categoryTable);
+             }
+             finally
+             {
+                // The table holds only text and links read from the web, so the web is closed once
+                // they are read.
+                _LOSWeb.Dispose();
+             }
         }
 
 

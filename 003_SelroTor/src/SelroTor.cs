@@ -158,6 +158,11 @@ namespace SelroTor
                // scripts used for the other alerts.
                Page.Response.Write("<script>alert('Error');</script>");
             }
+            finally
+            {
+                // The web was opened above for this click alone; the context's site stays open.
+                spweb.Dispose();
+            }
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 // Stand-in for the SharePoint server object model (Microsoft.SharePoint.dll), a host program that can't be had
 // here: only the members this project calls. The farm lives in the folder named by SHAREPOINT_ROOT (default: the
-// temp folder's SharePoint): farm.xml holds its state, TEMPLATE is the hive, and WebApps/<port> holds each web
-// application's web.config and the bytes of its uploaded files.
+// temp folder's SharePoint): farm.xml holds its state, TEMPLATE is the hive, WebApps/<port> holds each web
+// application's web.config and the bytes of its uploaded files, and LOGS/SPRequest.log reports each web not disposed.
 using System;
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -94,6 +94,8 @@ namespace Microsoft.SharePoint
     public class SPWeb : IDisposable
     {
         readonly XElement site;
+        // As SharePoint logs it, a web that is left to the garbage collector and not disposed is reported, in its farm's LOGS.
+        readonly string leaks = Path.Combine(Farm.Root, "LOGS", "SPRequest.log");
 
         internal SPWeb(XElement site) { this.site = site; }
 
@@ -112,7 +114,13 @@ namespace Microsoft.SharePoint
                 ?? throw new FileNotFoundException("No folder " + url));
         }
 
-        public void Dispose() { }
+        ~SPWeb()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(leaks));
+            File.AppendAllText(leaks, "An SPWeb was reclaimed by the garbage collector instead of being disposed" + Environment.NewLine);
+        }
+
+        public void Dispose() => GC.SuppressFinalize(this);
     }
 
     public class SPUser
