@@ -88,11 +88,9 @@ namespace SelroTor
                         if (splist.Title == excelTemplateLibraryName)
                         {
                             exists++;
-                            // GetAssociationByBaseID is read for its Enabled flag with no null
-                            // check, so if the list has other workflows but not this one, the call
-                            // can throw and end in the catch's generic Error alert rather than the
+                            // A list whose other workflows do not include this one gets the
                             // not-attached message.
-                            if (splist.WorkflowAssociations.Count > 0 && splist.WorkflowAssociations.GetAssociationByBaseID(new Guid("EC117BA6-B732-4201-A41C-814C306D08B3")).Enabled)
+                            if (splist.WorkflowAssociations.Count > 0 && splist.WorkflowAssociations.GetAssociationByBaseID(new Guid("EC117BA6-B732-4201-A41C-814C306D08B3"))?.Enabled == true)
                             {
                                 if (splist.Items.Count>0)
                                 {
