@@ -185,7 +185,7 @@ namespace MitaLin
             {
                 strSiteUrl = strSiteUrl.Replace("localhost", System.Environment.MachineName);
             }
-            if (strSiteUrl.ToLower().EndsWith("\\"))
+            if (strSiteUrl.ToLower().EndsWith("/"))
             {
                 strSiteUrl = strSiteUrl.Substring(0, strSiteUrl.Length - 1);
             }
