@@ -128,21 +128,21 @@ namespace Brochures_Applications
                 HtmlTableRow newRow = new HtmlTableRow();
                 newRow.Height = "25px";
                 // Create cell
-                HtmlTableCell ctrl2Cell = new HtmlTableCell();
-                ctrl2Cell.VAlign = "Top";
+                HtmlTableCell linkCell = new HtmlTableCell();
+                linkCell.VAlign = "Top";
 
-                HtmlAnchor ctrl2 = new HtmlAnchor();
-                ctrl2.HRef = item.File.ServerRelativeUrl;
-                ctrl2.InnerText = item.DisplayName;
+                HtmlAnchor link = new HtmlAnchor();
+                link.HRef = item.File.ServerRelativeUrl;
+                link.InnerText = item.DisplayName;
 
                 // This overwrites the display name, so the link shows the item's Title.
-                ctrl2.InnerText = item.Title;
+                link.InnerText = item.Title;
                 // Add content to cells
 
-                ctrl2Cell.Controls.Add(ctrl2);
+                linkCell.Controls.Add(link);
 
                 // Add cells to row
-                newRow.Cells.Add(ctrl2Cell);
+                newRow.Cells.Add(linkCell);
 
                 // Add row to table
                 category.Rows.Add(newRow);
