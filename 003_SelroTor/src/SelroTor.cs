@@ -168,15 +168,15 @@ namespace SelroTor
         /// </summary>
         protected override void CreateChildControls()
         {
-            System.Web.UI.WebControls.Button _button = new System.Web.UI.WebControls.Button();
-            _button.ID = "Excel";
-            _button.Text = "Generate Commissions";
-            _button.BackColor = System.Drawing.Color.DarkGray;
-            _button.BorderColor = System.Drawing.Color.Gray;
-            this.Controls.Add(_button);
+            System.Web.UI.WebControls.Button button = new System.Web.UI.WebControls.Button();
+            button.ID = "Excel";
+            button.Text = "Generate Commissions";
+            button.BackColor = System.Drawing.Color.DarkGray;
+            button.BorderColor = System.Drawing.Color.Gray;
+            this.Controls.Add(button);
             // The handler is wired in CreateChildControls so the postback Click event finds it
             // when the control tree is rebuilt.
-            _button.Click += new EventHandler(btn_Click);
+            button.Click += new EventHandler(btn_Click);
         }
     }
 }
