@@ -287,7 +287,7 @@ namespace MitaLin
         public void startSite(string strSiteUrl)
         {
             System.Diagnostics.ProcessStartInfo pInfo = new System.Diagnostics.ProcessStartInfo("IExplore.exe", strSiteUrl);
-            System.Diagnostics.Process pProcess = System.Diagnostics.Process.Start(pInfo);
+            System.Diagnostics.Process.Start(pInfo);
         }
     }
 }

@@ -101,9 +101,8 @@ namespace SelroTor
                                     // data.
                                     string options = string.Empty;
                                     SPWorkflowAssociation assoc = splist.WorkflowAssociations.GetAssociationByBaseID(new Guid("EC117BA6-B732-4201-A41C-814C306D08B3"));
-                                    // The returned workflow is not used; a start failure surfaces
-                                    // only through the catch.
-                                    SPWorkflow wfc = spsite.WorkflowManager.StartWorkflow(splistitem, assoc, options);
+                                    // A start failure surfaces only through the catch.
+                                    spsite.WorkflowManager.StartWorkflow(splistitem, assoc, options);
 
                                    
                                 }
